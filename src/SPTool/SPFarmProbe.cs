@@ -8,12 +8,10 @@ using System.Collections.Generic;
 using System.Security.Principal;
 using Microsoft.SharePoint.Search.Administration;
 using Microsoft.Office.Server.Search;
-using Microsoft.Office.Server.Search.Query;
 using Microsoft.Office.Server.Search.Administration;
 using Microsoft.Win32;
 using System.Net;
 using System.Web;
-using Microsoft.Office.Server.Search.WebControls;
 using SharePointHelpers;
 
 namespace SPTool
@@ -540,7 +538,7 @@ namespace SPTool
                     if (item.Folder != null)
                     {
                         System.Console.WriteLine(format + "Folder Name : " + item.Folder.Url);
-                        TraverseListFolder(item.Folder, fmtCnt = fmtCnt + 1, subsite);
+                        TraverseListFolder(item.Folder, fmtCnt + 1, subsite);
                     }
                     else
                     {

@@ -9,7 +9,6 @@ using config;
 using Microsoft.Office.Server.Administration;
 using Microsoft.Office.Server.Search.Administration;
 using Microsoft.Office.Server.WebAnalytics.Administration;
-using Microsoft.Office.Server.Search.DataExposure;
 
 
 namespace SharePointHelpers
@@ -515,7 +514,7 @@ namespace SharePointHelpers
                             txt1.WriteLine("");
                             txt1.WriteLine("");
                         }
-                        Console.WriteLine("\nQuery output written in results.log file");
+                        Console.WriteLine("\nQuery output written in result.log file");
                     }
                 }
                 catch (Exception ex)
