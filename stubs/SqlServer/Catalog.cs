@@ -44,8 +44,8 @@ namespace SqlServer
         public Catalog(string script)
         {
             db.Open();
-            db.CreateFunction("DB_ID", () => Scalar("SELECT dbid FROM \"master.dbo.sysdatabases\" WHERE name = $a", current));
-            db.CreateFunction("DB_ID", (string name) => Scalar("SELECT dbid FROM \"master.dbo.sysdatabases\" WHERE name = $a", name));
+            db.CreateFunction("DB_ID", () => DbId(current));
+            db.CreateFunction("DB_ID", (string name) => DbId(name));
             db.CreateFunction("HAS_DBACCESS", (string name) => Scalar("SELECT has_dbaccess FROM \"master.dbo.sysdatabases\" WHERE name = $a", name));
             db.CreateFunction("DATABASEPROPERTYEX", (string name, string property) => Scalar("SELECT value FROM databasepropertyex WHERE name = $a AND property = $b", name, property));
             db.CreateFunction("SERVERPROPERTY", (string property) => Scalar("SELECT value FROM serverproperty WHERE property = $a", property));
@@ -61,7 +61,7 @@ namespace SqlServer
             {
                 string name = m.Groups[1].Value;
                 name = name.StartsWith("[") ? name.Substring(1, name.Length - 2).Replace("]]", "]") : name;
-                if (Scalar("SELECT dbid FROM \"master.dbo.sysdatabases\" WHERE name = $a", name) == null)
+                if (DbId(name) == null)
                 {
                     throw new ServerError(911, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
                 }
@@ -137,6 +137,8 @@ namespace SqlServer
                 return string.Format(Databases + Files, "@helpdb_name");
             });
         }
+
+        object DbId(string name) => Scalar("SELECT dbid FROM \"master.dbo.sysdatabases\" WHERE name = $a", name);
 
         object Scalar(string sql, object a, object b = null)
         {
