@@ -236,6 +236,8 @@ namespace SPTool
                 foreach (SPSite siteColl in siteCollCol)
                 {
                     GetSiteCollectionDetails(siteColl);
+                    // Each enumerated site collection opens its own handle, released here.
+                    siteColl.Dispose();
                 }
                 // sc_count is reset after each content database, so site collection numbering
                 // starts again at 1 under every database.
@@ -320,6 +322,8 @@ namespace SPTool
                             Console.WriteLine("     *Exception in getting web site details : " + sw.Message);
                         }
                     }
+                    // Every web that AllWebs opens, the root web's copy too, is released here.
+                    web1.Dispose();
                 }
                 subsite_count =0;
                           
@@ -651,7 +655,10 @@ namespace SPTool
             {
                 // The group is read from the first web of the first site collection of the Central
                 // Administration web application, by its group name.
-                SPGroup farmAdminGroup = SPAdministrationWebApplication.Local.Sites[0].AllWebs[0].SiteGroups["Farm Administrators"];
+                // The site and web opened here are released when the try block ends.
+                using SPSite adminSite = SPAdministrationWebApplication.Local.Sites[0];
+                using SPWeb adminWeb = adminSite.AllWebs[0];
+                SPGroup farmAdminGroup = adminWeb.SiteGroups["Farm Administrators"];
                 // With printList set, every member is printed and loginName is ignored, so the
                 // method then always returns false.
                 if (printList)

@@ -44,7 +44,7 @@ namespace Microsoft.SharePoint
 
     public class SPSiteCollection : SPObjectCollection<SPSite> { }
 
-    public class SPSite
+    public class SPSite : IDisposable
     {
         internal readonly XElement X;
         internal readonly SPFarm Farm;
@@ -62,11 +62,14 @@ namespace Microsoft.SharePoint
         public SPWeb RootWeb { get; }
         /// <summary>The root web first, then every descendant web.</summary>
         public SPWebCollection AllWebs => SPObjectCollection<SPWeb>.Of<SPWebCollection>(RootWeb.AndDescendants());
+
+        /// <summary>The stand-in holds no handle, so there is nothing to release.</summary>
+        public void Dispose() { }
     }
 
     public class SPWebCollection : SPObjectCollection<SPWeb> { }
 
-    public class SPWeb
+    public class SPWeb : IDisposable
     {
         readonly XElement x;
         readonly SPWeb parent;
@@ -97,6 +100,9 @@ namespace Microsoft.SharePoint
             SPObjectCollection<SPGroup>.Of<SPGroupCollection>(Site.X.Elements("group").Select(g => new SPGroup(Site.Farm, g)));
 
         internal IEnumerable<SPWeb> AndDescendants() => webs.SelectMany(w => w.AndDescendants()).Prepend(this);
+
+        /// <summary>The stand-in holds no handle, so there is nothing to release.</summary>
+        public void Dispose() { }
     }
 
     public class SPUser
