@@ -30,7 +30,7 @@ namespace SPTool
         static bool isAllFarmAdmins = false;
         static bool isHelp = false;
         static string domainUserName = "";
-        static string isURL = "";
+        static string webAppURL = "";
         static int sc_count = 0;
         static int subsite_count = 0;
         static int webapp_count = 0;
@@ -85,18 +85,18 @@ namespace SPTool
 
         public static bool IsServerRunningCA(SPServiceInstanceCollection coll)
         {
-            bool isInstanceRunnningCA = false;
+            bool isInstanceRunningCA = false;
             foreach (SPServiceInstance svc1 in coll)
             {
                 // An instance counts only when its status text is "Online" and its type name is
                 // exactly "Central Administration".
                 if ((Convert.ToString(svc1.Status).ToString() == "Online") && (svc1.TypeName.ToString() == "Central Administration"))
                 {
-                    isInstanceRunnningCA = true;
+                    isInstanceRunningCA = true;
                     break;
                 }
             }
-            return isInstanceRunnningCA;
+            return isInstanceRunningCA;
         }
 
         public static void GetWebApplicationDetails(SPWebApplication webApp)
@@ -117,9 +117,9 @@ namespace SPTool
                     Console.WriteLine("  Authentication Mode : "+wa.AuthenticationMode); ;
 
                 }
-                catch (Exception aaa)
+                catch (Exception ex)
                 {
-                    Console.WriteLine("*Exception occured in getting Authentication Mode " + aaa.Message);
+                    Console.WriteLine("*Exception occured in getting Authentication Mode " + ex.Message);
                 }
 
                  Console.WriteLine("  Application Pool Username : " + webApp.ApplicationPool.Username);
@@ -263,9 +263,9 @@ namespace SPTool
                     // outer catch and ends this site collection's report.
                     Console.WriteLine("     Owner : " + siteCollection.Owner);
                 }
-                catch (UnauthorizedAccessException aaa)
+                catch (UnauthorizedAccessException ex)
                 {
-                    Console.WriteLine("     *UnauthorizedAccessException occured in getting site owner, User " + Environment.UserDomainName + "\\" + Environment.UserName + " might not have access to the site collection." + aaa.Message);
+                    Console.WriteLine("     *UnauthorizedAccessException occured in getting site owner, User " + Environment.UserDomainName + "\\" + Environment.UserName + " might not have access to the site collection." + ex.Message);
                 }
                 // SPSiteAdministration opens its own handle on the collection. The finally below
                 // disposes it even when a property read throws.
@@ -344,9 +344,9 @@ namespace SPTool
                 {    
                     nameLen = site.Name.Length;
                 }
-                catch (Exception sswe)
+                catch (Exception ex)
                 {
-                    Console.WriteLine("     *Exception in getting site name length : " + sswe.Message);
+                    Console.WriteLine("     *Exception in getting site name length : " + ex.Message);
                 }
                 // A zero length means the root web. If reading Name throws, nameLen also stays 0,
                 // so the web is handled on the root-web branch only when IsRootWeb is true, and
@@ -360,9 +360,9 @@ namespace SPTool
                     {
                         Console.WriteLine("         Author : " + site.Author);
                     }
-                    catch (Exception aaswe)
+                    catch (Exception ex)
                     {
-                        Console.WriteLine("*Exception Occured in Getting Author"+aaswe.Message);
+                        Console.WriteLine("*Exception Occured in Getting Author"+ex.Message);
                     }
                     Console.WriteLine("         Has unique permissions set : " + site.HasUniquePerm);
                     Console.Write("         Site Administrators : ");
@@ -430,9 +430,9 @@ namespace SPTool
                         {
                             Console.WriteLine(strTab + "     Created by : " + list.Author);
                         }
-                        catch (Exception aasp)
+                        catch (Exception ex)
                         {
-                            Console.WriteLine(strTab + "  *Exception Occured in Getting Author" + aasp.Message);
+                            Console.WriteLine(strTab + "  *Exception Occured in Getting Author" + ex.Message);
                         }
                         string Security = "";
                         // Only the values 1, 2 and 4 have a description. Any other WriteSecurity
@@ -583,10 +583,10 @@ namespace SPTool
                 // The content web service is fetched by its empty name. All web applications are
                 // enumerated from it.
                 SPWebService ssvc = farm.Services.GetValue<SPWebService>("");
-                // An empty isURL means no -webapp URL was given, so every web application in the
+                // An empty webAppURL means no -webapp URL was given, so every web application in the
                 // farm is reported. Otherwise only the one found by lookup on that URL is
                 // reported.
-                if (isURL == "")
+                if (webAppURL == "")
                 {
                     foreach (SPWebApplication webApp in ssvc.WebApplications)
                     {
@@ -599,7 +599,7 @@ namespace SPTool
                     {
                         // A malformed URL or an unknown web application throws here. The inner
                         // catch reports it without running the farm-level catch.
-                        Uri url = new Uri(isURL);
+                        Uri url = new Uri(webAppURL);
                         SPWebApplication webApp = SPWebApplication.Lookup(url);
                         GetWebApplicationDetails(webApp);
                         url = null;
@@ -623,7 +623,7 @@ namespace SPTool
         /// status is 0 on success and -1 when the admin check or the config database read throws.
         /// In that case the returned name is empty.
         /// </summary>
-        public static string GetConfigWizardData(string userAccoutToBeVerified, out bool isFarmAdmin, out int status)
+        public static string GetConfigWizardData(string userAccountToBeVerified, out bool isFarmAdmin, out int status)
         {
             isFarmAdmin = false;
             string configedDsn = string.Empty;
@@ -631,7 +631,7 @@ namespace SPTool
 
             try
             {
-                isFarmAdmin = IsFarmAdmin(userAccoutToBeVerified, false);
+                isFarmAdmin = IsFarmAdmin(userAccountToBeVerified, false);
                 configedDsn = GetConfigDBName();                
             }
 
@@ -800,10 +800,10 @@ namespace SPTool
                     {
 
                         // When -webapp is the last argument, the index error is caught below. An
-                        // empty next argument leaves isURL empty, so the whole farm is reported.
+                        // empty next argument leaves webAppURL empty, so the whole farm is reported.
                         if (args[i + 1] != "")
                         {
-                            isURL = args[i + 1];
+                            webAppURL = args[i + 1];
                         }
                     }
                     catch (IndexOutOfRangeException ioe)

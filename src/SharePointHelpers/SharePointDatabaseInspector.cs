@@ -374,7 +374,7 @@ namespace SharePointHelpers
         public static string IsDatabaseCompressed(string connectionstring, string contentDBname)
         {
             int state = 0;
-            string encrypted = string.Empty;
+            string compressed = string.Empty;
             try
             {
                 using (SqlConnection conn = new SqlConnection(connectionstring))
@@ -406,12 +406,12 @@ namespace SharePointHelpers
             catch (Exception ex)
             {
                 Console.WriteLine(" Exception in getting encryption state for content DB using ConnectionString   " + connectionstring + " Message : " + ex.Message);
-                encrypted = string.Empty;
+                compressed = string.Empty;
             }
 
-            encrypted = state > 0 ? "Compressed" : "Not Compressed";
+            compressed = state > 0 ? "Compressed" : "Not Compressed";
 
-            return encrypted;
+            return compressed;
         }
 
 
