@@ -18,7 +18,7 @@ namespace SPTool
 {
     class SPFarmProbe
     {
-        private string version = (SPFarm.Local).BuildVersion.Major.ToString();
+        private string version = SPFarm.Local.BuildVersion.Major.ToString();
         static bool isWebApplicationFlag = false;
         static bool isUserFlag = false;
         static bool isFarmFlag = false;
@@ -90,7 +90,7 @@ namespace SPTool
             {
                 // An instance counts only when its status text is "Online" and its type name is
                 // exactly "Central Administration".
-                if ((Convert.ToString(svc1.Status).ToString() == "Online") && (svc1.TypeName.ToString() == "Central Administration"))
+                if ((Convert.ToString(svc1.Status) == "Online") && (svc1.TypeName == "Central Administration"))
                 {
                     isInstanceRunningCA = true;
                     break;
@@ -114,7 +114,7 @@ namespace SPTool
                     // Only the Default zone's IIS settings are read. A failure here is reported
                     // and the rest of the web application report continues.
                     SPIisSettings wa = webApp.IisSettings[SPUrlZone.Default];
-                    Console.WriteLine("  Authentication Mode : "+wa.AuthenticationMode); ;
+                    Console.WriteLine("  Authentication Mode : "+wa.AuthenticationMode);
 
                 }
                 catch (Exception ex)
@@ -171,21 +171,21 @@ namespace SPTool
                 string contentDBSize = SharePointDatabaseInspector.FindDBSize(contentDB.DatabaseConnectionString, contentDB.Name);
                 Console.WriteLine("  Content DB size : " + contentDBSize.TrimStart(' '));
 
-                string filegroup = (SharePointDatabaseInspector.FindContentDBFileGroup(contentDB.DatabaseConnectionString, contentDB.Name));
+                string filegroup = SharePointDatabaseInspector.FindContentDBFileGroup(contentDB.DatabaseConnectionString, contentDB.Name);
                 Console.WriteLine("  Content DB Filegroup : " + filegroup);
 
-                string filePath = (SharePointDatabaseInspector.FindDBPhysicalLocation(contentDB.DatabaseConnectionString, contentDB.Name));
+                string filePath = SharePointDatabaseInspector.FindDBPhysicalLocation(contentDB.DatabaseConnectionString, contentDB.Name);
                 Console.WriteLine("  Content DB physical location: " + filePath);
 
                 string logFilePath = SharePointDatabaseInspector.FindLogFilesPhysicalLocation(contentDB.DatabaseConnectionString, contentDB.Name);
                 Console.WriteLine("  Log File physical location: " + logFilePath);
-                string recovery = (SharePointDatabaseInspector.FindDBProperty(contentDB.DatabaseConnectionString, contentDB.Name, "Recovery"));
+                string recovery = SharePointDatabaseInspector.FindDBProperty(contentDB.DatabaseConnectionString, contentDB.Name, "Recovery");
                 Console.WriteLine("  Content DB Recovery Model : " + recovery);
-                string status = (SharePointDatabaseInspector.FindDBProperty(contentDB.DatabaseConnectionString, contentDB.Name, "Status"));
+                string status = SharePointDatabaseInspector.FindDBProperty(contentDB.DatabaseConnectionString, contentDB.Name, "Status");
                 Console.WriteLine("  Content DB Status : " + status);
-                string useracc = (SharePointDatabaseInspector.FindDBProperty(contentDB.DatabaseConnectionString, contentDB.Name, "UserAccess"));
+                string useracc = SharePointDatabaseInspector.FindDBProperty(contentDB.DatabaseConnectionString, contentDB.Name, "UserAccess");
                 Console.WriteLine("  Content DB User Access : " + useracc);
-                string cluster = (SharePointDatabaseInspector.FindServerProperty(contentDB.DatabaseConnectionString, contentDB.Name, "IsClustered"))                ;
+                string cluster = SharePointDatabaseInspector.FindServerProperty(contentDB.DatabaseConnectionString, contentDB.Name, "IsClustered");
                 // Only the exact string "0" counts as not clustered. Any other value, including an
                 // empty result, is printed as "Clustered".
                 if (cluster == "0")
@@ -602,7 +602,6 @@ namespace SPTool
                         Uri url = new Uri(webAppURL);
                         SPWebApplication webApp = SPWebApplication.Lookup(url);
                         GetWebApplicationDetails(webApp);
-                        url = null;
                     }
                     catch (Exception w)
                     {
@@ -961,7 +960,6 @@ namespace SPTool
                 {
                     System.Console.WriteLine("Invalid Input enter integer choice. Re run the tool and select appropriate content DB.");
                 }
-                dbList = null;
              }
             return 0;
 

@@ -106,8 +106,7 @@ namespace SharePointHelpers
             {
                 Type type = instance.GetType();
                 PropertyInfo pi = type.GetProperty(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
-                object resultColl = pi.GetValue(instance, null);
-                return resultColl;
+                return pi.GetValue(instance, null);
             }
             catch (Exception)
             {

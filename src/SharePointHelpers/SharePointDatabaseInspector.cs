@@ -476,13 +476,12 @@ namespace SharePointHelpers
                                     {
 
                                         string s = ds.Tables[i].Columns[k].Caption;
-                                        string val = ds.Tables[i].Rows[j][k].ToString();
                                         int spacelen = FormatSpace(ds.Tables[i].Rows, k);
                                         // The column width is the longer of the widest value and
                                         // the caption. When the caption is longer, a leading space
                                         // is added and the value is padded to the caption length
                                         // plus 3.
-                                        if ((spacelen) >= s.Length)
+                                        if (spacelen >= s.Length)
                                         {
                                             txt1.Write(s.PadRight(spacelen + 3));
                                         }
@@ -499,7 +498,7 @@ namespace SharePointHelpers
                                     string s = ds.Tables[i].Columns[k].Caption;
                                     string val = ds.Tables[i].Rows[j][k].ToString();
                                     int spacelen = FormatSpace(ds.Tables[i].Rows, k);
-                                    if ((spacelen) >= s.Length)
+                                    if (spacelen >= s.Length)
                                     {
                                         txt1.Write(val.PadRight(spacelen + 3));
                                     }

@@ -12,7 +12,7 @@ namespace config
             {
                 // Version 12 is treated as the 2007 build. Any other major version, or a failure
                 // to read the farm, returns false.
-                if ((SPFarm.Local.BuildVersion.Major).ToString() == "12")
+                if (SPFarm.Local.BuildVersion.Major.ToString() == "12")
                 {
                     return true;
                 }
