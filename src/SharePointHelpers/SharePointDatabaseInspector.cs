@@ -422,18 +422,18 @@ namespace SharePointHelpers
         /// width. Returns 0 for an empty row set. Each call scans every row, so the dump below is
         /// quadratic in row count.
         /// </summary>
-        public static int FormatSpace(DataRowCollection row, int col)
+        public static int FormatSpace(DataRowCollection rows, int col)
         {
-            int count = 0;
-            for (int i = 0; i < row.Count; i++)
+            int width = 0;
+            for (int i = 0; i < rows.Count; i++)
             {
-                string s = row[i][col].ToString();
-                if (count < s.Length)
+                string s = rows[i][col].ToString();
+                if (width < s.Length)
                 {
-                    count = s.Length;
+                    width = s.Length;
                 }
             }
-            return count;
+            return width;
         }
         /// <summary>
         /// Runs arbitrary SQL and writes every result set as padded text to result.log in the
@@ -446,7 +446,7 @@ namespace SharePointHelpers
             {
                 // The file is created before the query runs, so a failing query still leaves a log
                 // holding the error message.
-                TextWriter txt1 = new StreamWriter("result.log");
+                TextWriter logWriter = new StreamWriter("result.log");
 
                 try
                 {
@@ -461,8 +461,8 @@ namespace SharePointHelpers
                         DataSet ds = new DataSet();
                         da.Fill(ds);
 
-                        txt1.WriteLine(query);
-                        txt1.WriteLine("");
+                        logWriter.WriteLine(query);
+                        logWriter.WriteLine("");
                         int header = 0;
                         for (int i = 0; i < ds.Tables.Count; i++)
                         {
@@ -483,16 +483,16 @@ namespace SharePointHelpers
                                         // plus 3.
                                         if (spacelen >= s.Length)
                                         {
-                                            txt1.Write(s.PadRight(spacelen + 3));
+                                            logWriter.Write(s.PadRight(spacelen + 3));
                                         }
                                         else
                                         {
-                                            txt1.Write(" " + s.PadRight(s.Length + 3));
+                                            logWriter.Write(" " + s.PadRight(s.Length + 3));
                                         }
 
                                     }
                                 }
-                                txt1.WriteLine("");
+                                logWriter.WriteLine("");
                                 for (int k = 0; k < ds.Tables[i].Columns.Count; k++)
                                 {
                                     string s = ds.Tables[i].Columns[k].Caption;
@@ -500,18 +500,18 @@ namespace SharePointHelpers
                                     int spacelen = FormatSpace(ds.Tables[i].Rows, k);
                                     if (spacelen >= s.Length)
                                     {
-                                        txt1.Write(val.PadRight(spacelen + 3));
+                                        logWriter.Write(val.PadRight(spacelen + 3));
                                     }
                                     else
                                     {
-                                        txt1.Write(" " + val.PadRight(s.Length + 3));
+                                        logWriter.Write(" " + val.PadRight(s.Length + 3));
                                     }
 
 
                                 }
                             }
-                            txt1.WriteLine("");
-                            txt1.WriteLine("");
+                            logWriter.WriteLine("");
+                            logWriter.WriteLine("");
                         }
                         Console.WriteLine("\nQuery output written in result.log file");
                     }
@@ -519,13 +519,13 @@ namespace SharePointHelpers
                 catch (Exception ex)
                 {
                     Console.WriteLine(" Exception in query execution. Message : " + ex.Message);
-                    txt1.WriteLine("  Exception in query execution. Message : " + ex.Message);
+                    logWriter.WriteLine("  Exception in query execution. Message : " + ex.Message);
                     // After a failure the writer is closed here and again below. Closing twice is
                     // harmless for StreamWriter.
-                    txt1.Close();
+                    logWriter.Close();
 
                 }
-                txt1.Close();
+                logWriter.Close();
             }
             else
                 Console.WriteLine("Query is Empty");
